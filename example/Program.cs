@@ -56,13 +56,13 @@ namespace ComparePoints2024.Example
                         });
                         break;
                     case "TIN":
-                        double[] v = line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(2).Select(Number).ToArray();
+                        double[] v = Numbers(line);
                         if (!surfaces.TryGetValue(f[1], out TinSurface surface))
                             db.Add(surfaces[f[1]] = surface = new TinSurface { Name = f[1] });
                         surface.Triangles.Add(Enumerable.Range(0, 3).Select(i => new Point3d(v[3 * i], v[3 * i + 1], v[3 * i + 2])).ToArray());
                         break;
                     case "ALIGNMENT":
-                        double[] xy = line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(2).Select(Number).ToArray();
+                        double[] xy = Numbers(line);
                         Polyline baseCurve = new Polyline(Enumerable.Range(0, xy.Length / 2).Select(i => new Point3d(xy[2 * i], xy[2 * i + 1], 0)));
                         db.Add(new Alignment { Name = f[1], BaseCurve = baseCurve });
                         break;
@@ -72,6 +72,10 @@ namespace ComparePoints2024.Example
         }
 
         private static double Number(string text) => double.Parse(text, CultureInfo.InvariantCulture);
+
+        // The numbers after a line's kind and name.
+        private static double[] Numbers(string line) =>
+            line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(2).Select(Number).ToArray();
 
         /// <summary>Runs each command named on standard input, on a new instance of its class, until the input ends.</summary>
         public static void Run()
