@@ -133,7 +133,7 @@ namespace ComparePoints2024
                     CogoPointCollection civilPoints = civilDoc.CogoPoints;
                     int count = 0;
 
-                    foreach (ObjectId pid in civilPoints)
+                    foreach (ObjectId pid in civilPoints.Cast<ObjectId>().ToList())
                     {
                         CogoPoint cp = tr.GetObject(pid, OpenMode.ForRead) as CogoPoint;
                         // Points with a blank description never match and produce no row.
@@ -160,8 +160,8 @@ namespace ComparePoints2024
                         Point3dCollection pts = new Point3dCollection();
                         pts.Add(newPt);
 
-                        // The new point is added to the collection that the enclosing loop is
-                        // iterating.
+                        // The loop iterates a copy of the ids taken before it starts, so the new
+                        // point is added to the collection but never visited by the loop.
                         ObjectIdCollection createdIds = civilPoints.Add(pts, true);
                         if (createdIds.Count > 0)
                         {

@@ -288,8 +288,8 @@ namespace Autodesk.Civil.DatabaseServices
 
         private IEnumerable<CogoPoint> Points => database.Objects.OfType<CogoPoint>();
 
-        // A copy taken when the enumeration starts, so points added meanwhile are not visited.
-        public IEnumerator GetEnumerator() => Points.Select(p => p.ObjectId).ToList().GetEnumerator();
+        // Enumerates the drawing's live list, so adding a point meanwhile throws, as it does for a .NET List.
+        public IEnumerator GetEnumerator() => Points.Select(p => p.ObjectId).GetEnumerator();
 
         // Each new point takes the number after the highest in use.
         public ObjectIdCollection Add(Point3dCollection points, bool useNextPointNumber)
