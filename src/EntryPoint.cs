@@ -80,8 +80,8 @@ namespace ComparePoints2024
                             if (dist <= tolerance)
                             {
                                 writer.WriteLine(
-                                    $"{a.PointNumber},{a.Easting:F3},{a.Northing:F3},{a.Elevation:F3},{a.RawDescription}," +
-                                    $"{b.PointNumber},{b.Easting:F3},{b.Northing:F3},{b.Elevation:F3},{b.RawDescription}," +
+                                    $"{a.PointNumber},{a.Easting:F3},{a.Northing:F3},{a.Elevation:F3},{CsvField(a.RawDescription)}," +
+                                    $"{b.PointNumber},{b.Easting:F3},{b.Northing:F3},{b.Elevation:F3},{CsvField(b.RawDescription)}," +
                                     $"{dE:F3},{dN:F3},{dZ:F3}"
                                 );
                             }
@@ -240,7 +240,7 @@ namespace ComparePoints2024
                         // alignment's starting station.
                         double distAlong = baseCurve.GetDistanceAtParameter(baseCurve.GetParameterAtPoint(closest));
 
-                        writer.WriteLine($"{cp.PointNumber},{cp.Easting:F3},{cp.Northing:F3},{cp.Elevation:F3},{cp.RawDescription},{distAlong:F3},{offset:F3}");
+                        writer.WriteLine($"{cp.PointNumber},{cp.Easting:F3},{cp.Northing:F3},{cp.Elevation:F3},{CsvField(cp.RawDescription)},{distAlong:F3},{offset:F3}");
                     }
 
                     tr.Commit();
@@ -249,5 +249,10 @@ namespace ComparePoints2024
 
             ed.WriteMessage("Station data exported to: " + outputCsv);
         }
+
+        // Quotes a description that holds a comma, a quote or a line break, doubling its quotes,
+        // so that it stays one CSV field.
+        private static string CsvField(string text) =>
+            text != null && text.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + text.Replace("\"", "\"\"") + "\"" : text;
     }
 }
